@@ -240,4 +240,75 @@ namespace DorsaDex.RanLauncher
             base.Dispose(disposing);
         }
     }
+    static class LauncherPalette
+    {
+        public static readonly Color Ink = Color.FromArgb(21, 30, 48);
+        public static readonly Color Muted = Color.FromArgb(100, 114, 134);
+        public static readonly Color Navy = Color.FromArgb(32, 62, 112);
+        public static readonly Color PinkDark = Color.FromArgb(200, 38, 110);
+    }
+    public sealed class ThemeButton : Button
+    {
+        public ThemeButton()
+        {
+            FlatStyle = FlatStyle.Flat;
+            FlatAppearance.BorderColor = Color.FromArgb(214, 223, 234);
+            BackColor = Color.White;
+        }
+        // A primary button is filled with the accent colour and has white text.
+        public bool Primary
+        {
+            get;
+            set
+            {
+                field = value;
+                BackColor = value ? LauncherPalette.PinkDark : Color.White;
+                if (value) ForeColor = Color.White;
+            }
+        }
+    }
+    public sealed class AccentProgress : Control
+    {
+        public AccentProgress()
+        {
+            DoubleBuffered = true;
+        }
+        // Percent filled, 0 to 100.
+        public int Value
+        {
+            get;
+            set { field = value; Invalidate(); }
+        }
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.Clear(Color.FromArgb(226, 232, 240));
+            using var fill = new SolidBrush(LauncherPalette.PinkDark);
+            e.Graphics.FillRectangle(fill, 0, 0, Width * Value / 100, Height);
+        }
+    }
+    public sealed class LauncherSurface : Panel
+    {
+        public LauncherSurface()
+        {
+            DoubleBuffered = true;
+        }
+        protected override void OnPaintBackground(PaintEventArgs e)
+        {
+            base.OnPaintBackground(e);
+            var g = e.Graphics;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            // The header band behind the launcher label and the portal buttons. The logo and the
+            // banner below the header have no art, so they stay blank.
+            using (var header = new SolidBrush(LauncherPalette.Ink)) g.FillRectangle(header, 0, 0, Width, 76);
+            // The white card behind the status labels, the progress bar and the action buttons.
+            using var card = new GraphicsPath();
+            var r = new Rectangle(32, 390, 976, 236);
+            card.AddArc(r.Left, r.Top, 24, 24, 180, 90);
+            card.AddArc(r.Right - 24, r.Top, 24, 24, 270, 90);
+            card.AddArc(r.Right - 24, r.Bottom - 24, 24, 24, 0, 90);
+            card.AddArc(r.Left, r.Bottom - 24, 24, 24, 90, 90);
+            card.CloseFigure();
+            g.FillPath(Brushes.White, card);
+        }
+    }
 }

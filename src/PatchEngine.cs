@@ -88,7 +88,7 @@ public sealed class PatchEngine : IDisposable
         // The declared length rejects early. The loop below still limits the body to 32 MiB
         // (33,554,432 bytes) when the header is missing or wrong.
         if (res.Content.Headers.ContentLength > 32L * 1024 * 1024) throw new InvalidDataException("Manifest ใหญ่เกินขอบเขต");
-        await using var input = await res.Content.ReadAsStreamAsync(deadline.Token);
+        using var input = await res.Content.ReadAsStreamAsync(deadline.Token);
         using var output = new MemoryStream();
         var buffer = new byte[65536];
         int read;
@@ -170,7 +170,7 @@ public sealed class PatchEngine : IDisposable
                 // A cached hash counts only if size, timestamp and the expected hash all match. A
                 // manifest that changes a hash under the same version therefore forces a rehash.
                 if (!(!fullHash && previous.Files.TryGetValue(f.Path, out var cached) && cached is not null && cached.Size == f.Size && cached.LastWriteTimeUtcTicks == timestamp && string.Equals(cached.Sha256, f.Sha256, StringComparison.OrdinalIgnoreCase))) {
-                    await using var stream = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, true);
+                    using var stream = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, true);
                     ok = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancel)).Equals(f.Sha256, StringComparison.OrdinalIgnoreCase);
                     info.Refresh();
                     // Metadata changed during hashing means the hash may describe other bytes, so
@@ -211,11 +211,11 @@ public sealed class PatchEngine : IDisposable
                 using var res = await http.GetAsync(remote, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
                 res.EnsureSuccessStatusCode();
                 if (res.Content.Headers.ContentLength is { } declared && declared != f.Size) throw new InvalidDataException("ขนาดไฟล์จาก Patch Server ไม่ตรง");
-                await using var input = await res.Content.ReadAsStreamAsync(deadline.Token);
+                using var input = await res.Content.ReadAsStreamAsync(deadline.Token);
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 long received = 0;
                 var buffer = new byte[1 << 18];
-                await using (var output = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 18, true)) {
+                using (var output = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 18, true)) {
                     var tick = Stopwatch.StartNew();
                     int read;
                     while ((read = await input.ReadAsync(buffer, deadline.Token)) != 0) {
@@ -260,3 +260,6 @@ public sealed class PatchEngine : IDisposable
     }
     public void Dispose() => http.Dispose();
 }
+public sealed record PatchManifest(int Schema, string Version, List<PatchFile> Files);
+public sealed record PatchFile(string Path, long Size, string Sha256, string Policy);
+public sealed record PatchProgress(string Message, string File, long Current, long Total, int Done, int Count);
