@@ -129,8 +129,8 @@ namespace DorsaDex.RanLauncher
         IProgress<PatchProgress> Reporter() => new Progress<PatchProgress>(p =>
         {
             // Progress callbacks are posted to the UI thread and can arrive after the form is
-            // gone.
-            if (IsDisposed) return;
+            // gone, or after the work ended and its result is shown.
+            if (IsDisposed || !busy) return;
             state.Text = p.Message;
             current.Text = p.File;
             // Percent of bytes, for example Current 512 and Total 2048 give 25. A Total of 0 gives

@@ -7,7 +7,8 @@ namespace DorsaDex.RanLauncher;
 
 public sealed class PatchEngine : IDisposable
 {
-    public const string PatchBase = "https://patch-server.example/patch/";
+    // DORSADEX_PATCH_BASE points a run or a test at another patch server.
+    public static string PatchBase => Environment.GetEnvironmentVariable("DORSADEX_PATCH_BASE") ?? "https://patch-server.example/patch/";
     public const string LocalManifest = "launcher.manifest.json";
     public const string HashCacheFile = "launcher.hash-cache.dat";
     private readonly string root;
@@ -43,7 +44,7 @@ public sealed class PatchEngine : IDisposable
         if (relative.Equals("DorsaDex RAN Launcher.exe", StringComparison.OrdinalIgnoreCase) || relative.Equals(LocalManifest, StringComparison.OrdinalIgnoreCase) || relative.Equals(HashCacheFile, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Manifest พยายามแก้ตัว Launcher");
         string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
         // Reject both prefix tricks such as root2 and escapes such as "banana\..\..\oma".
-        if (!full.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("เส้นทางไฟล์อยู่นอก Client");
+        if (!full.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("เส้นทางไฟล์อยู่นอก Client");
         // Validate passes false because it checks only the text. Links are checked when a path is
         // actually used.
         if (checkLinks) CheckLinks(full);
