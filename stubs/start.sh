@@ -11,7 +11,7 @@ base="http://127.0.0.1:$port/patch/"
 dotnet build src -c Release -o run/build -v q -nologo
 dotnet build stubs/PatchServer -c Release -o run/server -v q -nologo
 rm -rf run/release run/client
-mkdir -p run/release/data/glogic run/client/data/glogic
+mkdir -p run/release/data/glogic run/client
 cc -o run/release/MiniA.exe stubs/minia.c
 printf '[game]\nserver=patch\nrevision=2\n' > run/release/param.ini
 printf 'glogic revision 2\n' > run/release/data/glogic/glogic.rcc

@@ -49,7 +49,10 @@ sealed class ClientFolder : IDisposable
         foreach (string path in new[] { "param.ini", "data/glogic/glogic.rcc" }) File.Copy(Path.Combine(Release, path), Path.Combine(Root, path), true);
     }
     public string[] TempFiles() => Directory.GetFiles(Root, "*.tmp", SearchOption.AllDirectories);
-    public Process StartGame() => Process.Start(new ProcessStartInfo(Path.Combine(Root, "MiniA.exe")) { WorkingDirectory = Root, UseShellExecute = false })!;
+    // Only the handle is released here; Dispose ends the game.
+    public void StartGame() {
+        using var game = Process.Start(new ProcessStartInfo(Path.Combine(Root, "MiniA.exe")) { WorkingDirectory = Root, UseShellExecute = false });
+    }
     public void Dispose() {
         server?.Dispose();
         foreach (var game in Process.GetProcessesByName("MiniA")) using (game) { game.Kill(); game.WaitForExit(); }

@@ -78,7 +78,7 @@ public class RuleTests
         using var client = new ClientFolder();
         if (gameRunning) {
             client.Serve();
-            using var game = client.StartGame();
+            client.StartGame();
         }
         OnUi(() => {
             using var form = client.Open();
