@@ -112,7 +112,7 @@ public sealed class PatchEngine : IDisposable
         try {
             CheckLinks(full);
             if (!File.Exists(full) || new FileInfo(full).Length > 32L * 1024 * 1024) return EmptyCache(version);
-            byte[] data = System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(full), CacheEntropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+            byte[] data = ProtectedData.Unprotect(File.ReadAllBytes(full), CacheEntropy, DataProtectionScope.CurrentUser);
             HashCache? cache = JsonSerializer.Deserialize<HashCache>(data, json);
             // Deserialized dictionaries use the default comparer, so they are rebuilt
             // case-insensitive to match manifest path lookups.
@@ -127,7 +127,7 @@ public sealed class PatchEngine : IDisposable
         string temp = full + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try {
             CheckLinks(full);
-            byte[] protectedData = System.Security.Cryptography.ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(cache), CacheEntropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+            byte[] protectedData = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(cache), CacheEntropy, DataProtectionScope.CurrentUser);
             using var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             stream.Write(protectedData);
             // The handle is closed before the Move. The later using-dispose does nothing.
