@@ -23,7 +23,7 @@ namespace DorsaDex.RanLauncher
         readonly CancellationTokenSource closing = new();
         readonly Label state = new(), current = new(), detail = new(), version = new(), connection = new();
         readonly AccentProgress progress = new();
-        readonly Button check = new ThemeButton(), update = new ThemeButton(), repair = new ThemeButton(), retry = new ThemeButton(), play = new ThemeButton();
+        readonly ThemeButton check = new(), update = new(), repair = new(), retry = new(), play = new();
         readonly LauncherSurface surface = new();
         public LauncherForm(string root)
         {
@@ -102,13 +102,13 @@ namespace DorsaDex.RanLauncher
             Shown += async (_, __) => await Run(() => Check(true));
             RefreshButtons();
         }
-        void SetupButton(Button b, string text, Rectangle rect, bool primary)
+        void SetupButton(ThemeButton b, string text, Rectangle rect, bool primary)
         {
             b.Text = text;
             b.Bounds = rect;
             b.Font = new Font(Font.FontFamily, 10f, FontStyle.Bold);
             b.ForeColor = LauncherPalette.Ink;
-            ((ThemeButton)b).Primary = primary;
+            b.Primary = primary;
             surface.Controls.Add(b);
         }
         Button MakeButton(string text, Rectangle rect, bool primary)
